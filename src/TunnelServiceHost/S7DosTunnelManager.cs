@@ -350,10 +350,10 @@ namespace S7O.TunnelServiceHost
 
                 if (reg != null)
                 {
-                    // The enum is written as its numeric value in a string value (REG_SZ), which
+                    // The enum is written as the string of its numeric value (REG_SZ), which
                     // GetTunnelModeFromRegistry parses back. Any exception, such as missing write
                     // access, is reported as false rather than thrown.
-                    reg.SetValue("Simatic_SCPTunnelOn", (int)newMode, RegistryValueKind.String);
+                    reg.SetValue("Simatic_SCPTunnelOn", ((int)newMode).ToString(), RegistryValueKind.String);
                     success = true;
                 }
             }

@@ -18,19 +18,36 @@ namespace S7O.TunnelServiceHost
     {
         private ServiceHost m_ServiceHost;
         private readonly TraceManaged m_Trace;
+        private readonly Type m_Contract;
+        private readonly string m_Address;
 
         public WcfNotificationController()
+            : this(typeof(ITunnelStateNotificationService), "net.pipe://localhost/S7TunnelNotification")
+        {
+        }
+
+        /// <summary>
+        /// The other local services are hosted the same way, each on its own pipe.
+        /// </summary>
+        protected WcfNotificationController(Type contract, string address)
         {
             m_Trace = TraceManaged.GetTrace();
+            m_Contract = contract;
+            m_Address = address;
+        }
+
+        protected virtual object CreateServiceInstance()
+        {
+            return new TunnelStateNotificationService();
         }
 
         private void CreateHost()
         {
             // One service instance is passed to the host, so every call goes to that same object.
-            var instance = new TunnelStateNotificationService();
+            var instance = CreateServiceInstance();
             m_ServiceHost = new ServiceHost(instance);
 
-            m_ServiceHost.AddServiceEndpoint(typeof(ITunnelStateNotificationService), new NetNamedPipeBinding(), new Uri("net.pipe://localhost/S7TunnelNotification"));
+            m_ServiceHost.AddServiceEndpoint(m_Contract, new NetNamedPipeBinding(), new Uri(m_Address));
 
             // Get the contract description 
             ContractDescription contract = m_ServiceHost.Description.Endpoints[0].Contract;
@@ -41,9 +58,9 @@ namespace S7O.TunnelServiceHost
                 DataContractSerializerOperationBehavior dataContractBehavior =
                     operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
                         as DataContractSerializerOperationBehavior;
-                if (dataContractBehavior == null) // does not exist already
+                if (dataContractBehavior == null) // does not exist already (under Mono)
                 {
-                    dataContractBehavior = new DataContractSerializerOperationBehavior(operation);
+                    dataContractBehavior = new TunnelServicesSerializerOperationBehavior(operation);
                     operation.Behaviors.Add(dataContractBehavior);
                 }
 

@@ -420,7 +420,7 @@ namespace S7O.TunnelServiceHost
                     var dataContractBehavior = operationDescription.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>() as System.ServiceModel.Description.DataContractSerializerOperationBehavior;
                     if (dataContractBehavior == null)
                     {
-                        dataContractBehavior = new System.ServiceModel.Description.DataContractSerializerOperationBehavior(operationDescription);
+                        dataContractBehavior = new TunnelServicesSerializerOperationBehavior(operationDescription);
                         operationDescription.Behaviors.Add(dataContractBehavior);
                     }
 

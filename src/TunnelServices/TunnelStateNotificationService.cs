@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using S7O.CommonInterfaces.Tunnel;
+using S7O.CommonServices.Tunnel;
+using S7O.TunnelBasics.Trace;
+
+namespace S7O.TunnelServices
+{
+    /// <summary>
+    /// Keeps the callback channels of its subscribers and sends them TunnelServiceState.Current on
+    /// every StateChanged. A channel that fails is dropped.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class TunnelStateNotificationService : ITunnelStateNotificationService
+    {
+        private readonly List<ITunnelStateNotificationCallback> m_Subscribers = new List<ITunnelStateNotificationCallback>();
+        private readonly TraceManaged m_Trace = TraceManaged.GetTrace();
+
+        public TunnelStateNotificationService()
+        {
+            TunnelServiceState.StateChanged += OnStateChanged;
+        }
+
+        public void Subscribe()
+        {
+            var callback = OperationContext.Current.GetCallbackChannel<ITunnelStateNotificationCallback>();
+            lock (m_Subscribers)
+            {
+                if (!m_Subscribers.Contains(callback))
+                {
+                    m_Subscribers.Add(callback);
+                }
+            }
+        }
+
+        public void Unsubscribe()
+        {
+            var callback = OperationContext.Current.GetCallbackChannel<ITunnelStateNotificationCallback>();
+            lock (m_Subscribers)
+            {
+                m_Subscribers.Remove(callback);
+            }
+        }
+
+        /// <summary>
+        /// Runs under TunnelServiceState.Lock, as NotifyStateChange is called.
+        /// </summary>
+        private void OnStateChanged(object sender, EventArgs e)
+        {
+            ITunnelStateNotificationCallback[] subscribers;
+            lock (m_Subscribers)
+            {
+                subscribers = m_Subscribers.ToArray();
+            }
+
+            foreach (var subscriber in subscribers)
+            {
+                try
+                {
+                    subscriber.StateChanged(TunnelServiceState.Current);
+                }
+                catch (Exception exception)
+                {
+                    m_Trace.Trace(TraceState.Error, "TunnelStateNotificationService.OnStateChanged subscriber dropped <" + exception.Message + ">");
+                    lock (m_Subscribers)
+                    {
+                        m_Subscribers.Remove(subscriber);
+                    }
+                }
+            }
+        }
+    }
+}
