@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using S7O.CommonInterfaces.Tunnel;
 using S7O.CommonServices.Tunnel;
@@ -8,13 +9,13 @@ using S7O.TunnelBasics.Trace;
 namespace S7O.TunnelServices
 {
     /// <summary>
-    /// Keeps the callback channels of its subscribers and sends them TunnelServiceState.Current on
-    /// every StateChanged. A channel that fails is dropped.
+    /// Keeps the callback channels of its subscribers, one a session, and sends them
+    /// TunnelServiceState.Current on every StateChanged. A channel that fails is dropped.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class TunnelStateNotificationService : ITunnelStateNotificationService
     {
-        private readonly List<ITunnelStateNotificationCallback> m_Subscribers = new List<ITunnelStateNotificationCallback>();
+        private readonly Dictionary<string, ITunnelStateNotificationCallback> m_Subscribers = new Dictionary<string, ITunnelStateNotificationCallback>();
         private readonly TraceManaged m_Trace = TraceManaged.GetTrace();
 
         public TunnelStateNotificationService()
@@ -24,22 +25,18 @@ namespace S7O.TunnelServices
 
         public void Subscribe()
         {
-            var callback = OperationContext.Current.GetCallbackChannel<ITunnelStateNotificationCallback>();
+            var context = OperationContext.Current;
             lock (m_Subscribers)
             {
-                if (!m_Subscribers.Contains(callback))
-                {
-                    m_Subscribers.Add(callback);
-                }
+                m_Subscribers[context.SessionId] = context.GetCallbackChannel<ITunnelStateNotificationCallback>();
             }
         }
 
         public void Unsubscribe()
         {
-            var callback = OperationContext.Current.GetCallbackChannel<ITunnelStateNotificationCallback>();
             lock (m_Subscribers)
             {
-                m_Subscribers.Remove(callback);
+                m_Subscribers.Remove(OperationContext.Current.SessionId);
             }
         }
 
@@ -48,7 +45,7 @@ namespace S7O.TunnelServices
         /// </summary>
         private void OnStateChanged(object sender, EventArgs e)
         {
-            ITunnelStateNotificationCallback[] subscribers;
+            KeyValuePair<string, ITunnelStateNotificationCallback>[] subscribers;
             lock (m_Subscribers)
             {
                 subscribers = m_Subscribers.ToArray();
@@ -58,14 +55,14 @@ namespace S7O.TunnelServices
             {
                 try
                 {
-                    subscriber.StateChanged(TunnelServiceState.Current);
+                    subscriber.Value.StateChanged(TunnelServiceState.Current);
                 }
                 catch (Exception exception)
                 {
                     m_Trace.Trace(TraceState.Error, "TunnelStateNotificationService.OnStateChanged subscriber dropped <" + exception.Message + ">");
                     lock (m_Subscribers)
                     {
-                        m_Subscribers.Remove(subscriber);
+                        m_Subscribers.Remove(subscriber.Key);
                     }
                 }
             }
