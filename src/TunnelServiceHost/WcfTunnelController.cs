@@ -377,33 +377,11 @@ namespace S7O.TunnelServiceHost
 // https ---------------------------------------
             if (m_Configuration.EndPoints.Https.Active)
             {
-// bind certificate
-                var certificateController = new CertificateController();
-                ret = certificateController.BindCertificate(m_Configuration.EndPoints.Https.CertificateThumbprint, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, System.Security.Cryptography.X509Certificates.StoreName.My);
+                ret = AddHttpsEndpoint();
                 if (ret != 0)
                 {
-                    m_Trace.Trace(TraceState.Error, "<< WcfTunnelController.CreateWcfTunnelServiceHost BindCertificate failed=" + ret);
                     return ret;
                 }
-
-                uri = new Uri("https://" + m_Configuration.EndPoints.Https.Url + ":443/S7TunnelService/");
-                m_Trace.Trace(TraceState.Error, "WcfTunnelController.CreateWcfTunnelServiceHost https on " + uri);
-                var httpsBinding = new NetHttpsBinding(BasicHttpsSecurityMode.Transport)
-                {
-                    ReceiveTimeout = TimeSpan.MaxValue, TransferMode = TransferMode.Buffered, MaxBufferSize = 133118, MaxReceivedMessageSize = 133118L
-                };
-
-                httpsBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
-
-// certificate
-                m_ServiceHost.AddServiceEndpoint(typeof(ITunnelService), httpsBinding, uri);
-
-                m_ServiceHost.Credentials.ServiceCertificate.SetCertificate(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint, m_Configuration.EndPoints.Https.CertificateThumbprint);
-                m_ServiceHost.Credentials.ClientCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.Custom;
-                m_ServiceHost.Credentials.ClientCertificate.Authentication.CustomCertificateValidator = new ClientCertificateValidator(m_Configuration.System.ThumbprintsAuthUsers, m_Trace);
-                m_ServiceHost.Credentials.ClientCertificate.Authentication.TrustedStoreLocation = System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine;
-                m_ServiceHost.Credentials.ClientCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
-                m_ServiceHost.Authentication.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
             }
             if (m_ServiceHost.Description.Endpoints == null || m_ServiceHost.Description.Endpoints.Count == 0)
             {
@@ -435,6 +413,42 @@ namespace S7O.TunnelServiceHost
             m_ServiceHost.UnknownMessageReceived += OnServiceHostUnknownMessageReceived;
 
             m_Trace.Trace(TraceState.MethodCall, "<< WcfTunnelController.CreateWcfTunnelServiceHost");
+            return 0;
+        }
+
+        /// <summary>
+        /// Adds the HTTPS endpoint. It stands apart because Mono lacks ServiceHost.Authentication: a
+        /// method that names it cannot be compiled there.
+        /// </summary>
+        private int AddHttpsEndpoint()
+        {
+// bind certificate
+            var certificateController = new CertificateController();
+            var ret = certificateController.BindCertificate(m_Configuration.EndPoints.Https.CertificateThumbprint, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, System.Security.Cryptography.X509Certificates.StoreName.My);
+            if (ret != 0)
+            {
+                m_Trace.Trace(TraceState.Error, "<< WcfTunnelController.CreateWcfTunnelServiceHost BindCertificate failed=" + ret);
+                return ret;
+            }
+
+            var uri = new Uri("https://" + m_Configuration.EndPoints.Https.Url + ":443/S7TunnelService/");
+            m_Trace.Trace(TraceState.Error, "WcfTunnelController.CreateWcfTunnelServiceHost https on " + uri);
+            var httpsBinding = new NetHttpsBinding(BasicHttpsSecurityMode.Transport)
+            {
+                ReceiveTimeout = TimeSpan.MaxValue, TransferMode = TransferMode.Buffered, MaxBufferSize = 133118, MaxReceivedMessageSize = 133118L
+            };
+
+            httpsBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
+
+// certificate
+            m_ServiceHost.AddServiceEndpoint(typeof(ITunnelService), httpsBinding, uri);
+
+            m_ServiceHost.Credentials.ServiceCertificate.SetCertificate(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint, m_Configuration.EndPoints.Https.CertificateThumbprint);
+            m_ServiceHost.Credentials.ClientCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.Custom;
+            m_ServiceHost.Credentials.ClientCertificate.Authentication.CustomCertificateValidator = new ClientCertificateValidator(m_Configuration.System.ThumbprintsAuthUsers, m_Trace);
+            m_ServiceHost.Credentials.ClientCertificate.Authentication.TrustedStoreLocation = System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine;
+            m_ServiceHost.Credentials.ClientCertificate.Authentication.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+            m_ServiceHost.Authentication.AuthenticationSchemes = AuthenticationSchemes.Anonymous;
             return 0;
         }
 
