@@ -90,13 +90,15 @@ namespace S7O.Tests
         }
 
         /// <summary>
-        /// Runs an asynchronous command and gives what the next notification reports of it.
+        /// Runs an asynchronous command and gives what the next notification reports of it. The
+        /// certificate commands report a response of their own, without the request's id.
         /// </summary>
         protected ConfigurationServiceResponse Execute(Commands command, object data)
         {
-            var requestId = new Random().Next();
+            var requestId = new Random().Next(1, int.MaxValue);
             Assert.Equal(0, Config.ExecuteCommand(command, data, requestId));
-            return NextState(state => state.LastExecutedCommand != null && state.LastExecutedCommand.RequestId == requestId).LastExecutedCommand;
+            return NextState(state => state.LastExecutedCommand != null && state.LastExecutedCommand.Command == command
+                                      && (state.LastExecutedCommand.RequestId == requestId || state.LastExecutedCommand.RequestId == 0)).LastExecutedCommand;
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -82,20 +83,32 @@ namespace S7O.TunnelBasics.Certificates
                 else if (command == Commands.CreateCertificate && !string.IsNullOrEmpty(data.SubjectName))
                 {
                     var certificate = new X509Certificate2(CreatePfx(data.SubjectName, KeyPurposeID.id_kp_serverAuth, ""), "", STORAGE_FLAGS);
-                    store.Add(certificate);
+                    AddToStore(store, certificate);
                     response.Data = new CertificateData { SubjectName = certificate.Subject, Thumbprint = certificate.Thumbprint };
                 }
                 else if (command == Commands.ImportCertificate && !string.IsNullOrEmpty(data.FilePath))
                 {
-                    store.Add(new X509Certificate2(data.FilePath, data.Password, STORAGE_FLAGS));
+                    AddToStore(store, new X509Certificate2(data.FilePath, data.Password, STORAGE_FLAGS));
                 }
                 else if (command == Commands.ExportCertificate && !string.IsNullOrEmpty(data.FilePath) && data.Thumbprint != null
                          && store.Certificates.Find(X509FindType.FindByThumbprint, data.Thumbprint, false).Count > 0)
                 {
                     var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, data.Thumbprint, false)[0];
-                    File.WriteAllBytes(data.FilePath, string.IsNullOrEmpty(data.Password)
-                        ? certificate.Export(X509ContentType.Cert)
-                        : certificate.Export(X509ContentType.Pfx, data.Password));
+                    if (string.IsNullOrEmpty(data.Password))
+                    {
+                        File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Cert));
+                    }
+                    else
+                    {
+                        if (!certificate.HasPrivateKey)
+                        {
+                            var keyContainer = KeyContainer(certificate.Thumbprint);
+                            keyContainer.Flags |= CspProviderFlags.UseExistingKey;
+                            certificate = certificate.CopyWithPrivateKey(new RSACryptoServiceProvider(keyContainer));
+                        }
+
+                        File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Pfx, data.Password));
+                    }
                 }
                 else if (command == Commands.CreateUserAuthCertificate && !string.IsNullOrEmpty(data.SubjectName)
                          && !string.IsNullOrEmpty(data.FilePath))
@@ -112,6 +125,29 @@ namespace S7O.TunnelBasics.Certificates
 
             m_Trace.Trace(TraceState.MethodCall, "<< CertificateController.SyncCertificateHandling result=" + response.Result);
             return response;
+        }
+
+        /// <summary>
+        /// Adds the certificate to the store and keeps its private key in the machine key container
+        /// named by its thumbprint, from where an export takes it when the store gives the
+        /// certificate without its key (Mono's store keeps no private keys).
+        /// </summary>
+        private static void AddToStore(X509Store store, X509Certificate2 certificate)
+        {
+            store.Add(certificate);
+            if (certificate.HasPrivateKey)
+            {
+                using (var key = new RSACryptoServiceProvider(KeyContainer(certificate.Thumbprint)))
+                {
+                    key.PersistKeyInCsp = true;
+                    key.ImportParameters(certificate.GetRSAPrivateKey().ExportParameters(true));
+                }
+            }
+        }
+
+        private static CspParameters KeyContainer(string thumbprint)
+        {
+            return new CspParameters { KeyContainerName = thumbprint, Flags = CspProviderFlags.UseMachineKeyStore };
         }
 
         /// <summary>
