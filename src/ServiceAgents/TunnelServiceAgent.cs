@@ -77,6 +77,12 @@ namespace S7O.ServiceAgents
                 var socket = e.InnerException as System.Net.Sockets.SocketException;
                 errorCode = null != socket ? socket.ErrorCode : 262;
             }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                // Mono's net.tcp channel lets the socket's exception through unwrapped.
+                m_Trace.Trace(TraceState.Error, "TunnelServiceAgent.CheckConnection <" + e.Message + ">");
+                errorCode = e.ErrorCode;
+            }
             catch (Exception e)
             {
                 m_Trace.Trace(TraceState.Error, "TunnelServiceAgent.CheckConnection <" + e.Message + ">");
