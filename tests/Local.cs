@@ -33,12 +33,7 @@ namespace S7O.Tests
 
         public ManagerTest()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(MODE_KEY))
-            {
-                key.SetValue("Simatic_SCPTunnelOn", "0");
-                key.Flush();
-            }
-
+            StoreMode("0");
             Directory.CreateDirectory(ConfigFolder);
             Directory.Delete(ConfigFolder, true);
             lock (TunnelServiceState.Lock)
@@ -60,6 +55,18 @@ namespace S7O.Tests
         public static string ConfigFolder
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "S7TunnelService"); }
+        }
+
+        /// <summary>
+        /// Stores the mode as the setup of the online.dll would find it, creating the key.
+        /// </summary>
+        public static void StoreMode(string mode)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(MODE_KEY))
+            {
+                key.SetValue("Simatic_SCPTunnelOn", mode);
+                key.Flush();
+            }
         }
 
         public static string StoredMode

@@ -48,7 +48,7 @@ namespace S7O.Tests
         [Fact]
         public void ConflictingInstallationForcesLocalAndRefusesEverySwitch()
         {
-            Registry.LocalMachine.OpenSubKey(MODE_KEY, true).SetValue("Simatic_SCPTunnelOn", "2");
+            StoreMode("2");
             Registry.LocalMachine.CreateSubKey(CONFLICT_KEY).SetValue("Version", "1.0");
             try
             {
