@@ -90,25 +90,9 @@ namespace S7O.TunnelBasics.Certificates
                 {
                     AddToStore(store, new X509Certificate2(data.FilePath, data.Password, STORAGE_FLAGS));
                 }
-                else if (command == Commands.ExportCertificate && !string.IsNullOrEmpty(data.FilePath) && data.Thumbprint != null
-                         && store.Certificates.Find(X509FindType.FindByThumbprint, data.Thumbprint, false).Count > 0)
+                else if (command == Commands.ExportCertificate && !string.IsNullOrEmpty(data.FilePath))
                 {
-                    var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, data.Thumbprint, false)[0];
-                    if (string.IsNullOrEmpty(data.Password))
-                    {
-                        File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Cert));
-                    }
-                    else
-                    {
-                        if (!certificate.HasPrivateKey)
-                        {
-                            var keyContainer = KeyContainer(certificate.Thumbprint);
-                            keyContainer.Flags |= CspProviderFlags.UseExistingKey;
-                            certificate = certificate.CopyWithPrivateKey(new RSACryptoServiceProvider(keyContainer));
-                        }
-
-                        File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Pfx, data.Password));
-                    }
+                    response.Result = Export(store, data);
                 }
                 else if (command == Commands.CreateUserAuthCertificate && !string.IsNullOrEmpty(data.SubjectName)
                          && !string.IsNullOrEmpty(data.FilePath))
@@ -125,6 +109,36 @@ namespace S7O.TunnelBasics.Certificates
 
             m_Trace.Trace(TraceState.MethodCall, "<< CertificateController.SyncCertificateHandling result=" + response.Result);
             return response;
+        }
+
+        /// <summary>
+        /// Writes the certificate of data.Thumbprint to data.FilePath: as PFX with its private key
+        /// when a password is given, else DER. 206 when the store holds no such certificate.
+        /// </summary>
+        private static int Export(X509Store store, CertificateData data)
+        {
+            var found = store.Certificates.Find(X509FindType.FindByThumbprint, data.Thumbprint ?? "", false);
+            if (found.Count == 0)
+            {
+                return 206;
+            }
+
+            var certificate = found[0];
+            if (string.IsNullOrEmpty(data.Password))
+            {
+                File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Cert));
+                return 0;
+            }
+
+            if (!certificate.HasPrivateKey)
+            {
+                var keyContainer = KeyContainer(certificate.Thumbprint);
+                keyContainer.Flags |= CspProviderFlags.UseExistingKey;
+                certificate = certificate.CopyWithPrivateKey(new RSACryptoServiceProvider(keyContainer));
+            }
+
+            File.WriteAllBytes(data.FilePath, certificate.Export(X509ContentType.Pfx, data.Password));
+            return 0;
         }
 
         /// <summary>
