@@ -496,7 +496,9 @@ namespace S7O.TunnelServiceHost
 
                     // During rollback to a non-server mode the host opened for the new mode is
                     // closed. A fresh, unopened controller with the failure handler is then put in
-                    // place for a later switch.
+                    // place for a later switch. During rollback to Server the host closed above is
+                    // opened again in a new controller; when that fails, its handler falls back to
+                    // Local.
                     if (m_CurrentTunnelMode != Modes.Server)
                     {
                         try
@@ -513,6 +515,12 @@ namespace S7O.TunnelServiceHost
                         m_TunnelController = null;
                         m_TunnelController = new WcfTunnelController(false);
                         m_TunnelController.OpenServerFailed += m_TunnelControllerOpenServerFailedHandler;
+                    }
+                    else if (newMode != Modes.Server)
+                    {
+                        m_TunnelController = new WcfTunnelController(false);
+                        m_TunnelController.OpenServerFailed += m_TunnelControllerOpenServerFailedHandler;
+                        m_TunnelController.Open();
                     }
                 }
 
