@@ -20,6 +20,7 @@ namespace S7O.TunnelServiceHost
         private readonly TraceManaged m_Trace;
         private readonly Type m_Contract;
         private readonly string m_Address;
+        private volatile bool m_IsClosed;
 
         public WcfNotificationController()
             : this(typeof(ITunnelStateNotificationService), "net.pipe://localhost/S7TunnelNotification")
@@ -75,6 +76,7 @@ namespace S7O.TunnelServiceHost
 
 		public void Open()
 		{
+            m_IsClosed = false;
             if (m_ServiceHost == null)
             {
                 m_Trace.Trace(1, "WcfNotificationController.Open ServiceHost is null. create a new");
@@ -90,6 +92,8 @@ namespace S7O.TunnelServiceHost
 
 	    public void Close()
 		{
+            // A restart that is still waiting sees this and creates no host.
+            m_IsClosed = true;
 			if (m_ServiceHost != null)
 			{
                 switch (m_ServiceHost.State)
@@ -123,14 +127,23 @@ namespace S7O.TunnelServiceHost
         void OnServiceHostFaulted(object sender, EventArgs e)
         {
             // Clearing the field first keeps Close from acting on the faulted host while the
-            // restart is pending.
+            // restart is pending. The restart unhooks and aborts that host, so its listener is
+            // released; it does so on its own thread, because Mono throws when a host leaves the
+            // Faulted state inside its Faulted event.
+            var faultedHost = (ServiceHost)sender;
             m_ServiceHost = null;
             Task.Run(() =>
             {
+                faultedHost.Faulted -= OnServiceHostFaulted;
+                faultedHost.Abort();
                 m_Trace.Trace(1, "WcfNotificationController.OnServiceHostFaulted - Service faulted, trying to restart.");
                 // Waits five seconds before rebuilding, so repeated faults restart at most that
                 // often.
                 Thread.Sleep(5000);
+                if (m_IsClosed)
+                {
+                    return;
+                }
                 // Open would also create a host when the field is null; creating here first means
                 // Open only opens it.
                 CreateHost();
