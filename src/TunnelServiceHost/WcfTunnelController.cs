@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IdentityModel.Tokens;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using S7O.CommonInterfaces;
 using S7O.CommonInterfaces.Tunnel;
@@ -99,9 +100,10 @@ namespace S7O.TunnelServiceHost
 
 
         /// <summary>
-        /// open service
+        /// open service. Open, Close and the restart after a fault run one at a time.
         /// </summary>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int Open()
         {
             m_Trace.Trace(TraceState.MethodCall, ">> WcfTunnelController.Open");
@@ -281,6 +283,7 @@ namespace S7O.TunnelServiceHost
         /// <summary>
         /// close service and release singelton instance
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Close()
         {
             if (null != m_ServiceHost)
