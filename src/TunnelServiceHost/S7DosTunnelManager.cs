@@ -41,7 +41,7 @@ namespace S7O.TunnelServiceHost
 
         private Modes m_CurrentTunnelMode = Modes.Local;
         private readonly object m_LockInstance = new object();
-        private readonly CertificateController m_CertifaceController = new CertificateController();
+        private readonly CertificateController m_CertificateController = new CertificateController();
         private System.Timers.Timer m_TimerApplicationAlive = null;
 
         public S7DosTunnelManager()
@@ -778,31 +778,31 @@ namespace S7O.TunnelServiceHost
                             // The certificate cases replace args.Command with the response from
                             // the certificate controller, so the result and data come from that
                             // response rather than from the incoming request.
-                            args.Command = m_CertifaceController.SyncCertificateHandling(Commands.CreateCertificate, args.Command.Data as CertificateData, null);
+                            args.Command = m_CertificateController.SyncCertificateHandling(Commands.CreateCertificate, args.Command.Data as CertificateData, null);
                             break;
                         }
                     case Commands.ImportCertificate:
                         {
                             m_Trace.Trace(3, "S7DosTunnelManager.OnNewCommandReceived ImportCertificate received");
-                            args.Command = m_CertifaceController.SyncCertificateHandling(Commands.ImportCertificate, args.Command.Data as CertificateData, null);
+                            args.Command = m_CertificateController.SyncCertificateHandling(Commands.ImportCertificate, args.Command.Data as CertificateData, null);
                             break;
                         }
                     case Commands.ExportCertificate:
                         {
                             m_Trace.Trace(3, "S7DosTunnelManager.OnNewCommandReceived ExportCertificate received");
-                            args.Command = m_CertifaceController.SyncCertificateHandling(Commands.ExportCertificate, args.Command.Data as CertificateData, null);
+                            args.Command = m_CertificateController.SyncCertificateHandling(Commands.ExportCertificate, args.Command.Data as CertificateData, null);
                             break;
                         }
                     case Commands.GetCertificatesFromStore:
                         {
                             m_Trace.Trace(3, "S7DosTunnelManager.OnNewCommandReceived GetCertificatesFromStore received");
-                            args.Command = m_CertifaceController.SyncCertificateHandling(Commands.GetCertificatesFromStore, args.Command.Data as CertificateData, null);
+                            args.Command = m_CertificateController.SyncCertificateHandling(Commands.GetCertificatesFromStore, args.Command.Data as CertificateData, null);
                             break;
                         }
                     case Commands.CreateUserAuthCertificate:
                         {
                             m_Trace.Trace(3, "S7DosTunnelManager.OnNewCommandReceived CreateUserAuthCertificate received");
-                            args.Command = m_CertifaceController.SyncCertificateHandling(Commands.CreateUserAuthCertificate, args.Command.Data as CertificateData, null);
+                            args.Command = m_CertificateController.SyncCertificateHandling(Commands.CreateUserAuthCertificate, args.Command.Data as CertificateData, null);
                             break;
                         }
                     case Commands.ActivateLocalMode:

@@ -13,12 +13,12 @@ namespace S7O.TunnelBasics.Certificates
     /// </summary>
     internal class ClientCertificateValidator : X509CertificateValidator
     {
-        private readonly List<string> m_TrusteThumbprints;
+        private readonly List<string> m_TrustedThumbprints;
         private readonly TraceManaged m_Trace;
 
         public ClientCertificateValidator(List<string> trustedThumbprints, TraceManaged trace)
         {
-            m_TrusteThumbprints = trustedThumbprints;
+            m_TrustedThumbprints = trustedThumbprints;
             m_Trace = trace;
         }
 
@@ -63,12 +63,12 @@ namespace S7O.TunnelBasics.Certificates
         private bool CheckThumbprint(string thumbprint)
         {
             // A null or empty trusted list rejects every certificate.
-            if ((m_TrusteThumbprints == null) || (m_TrusteThumbprints.Count<=0))
+            if ((m_TrustedThumbprints == null) || (m_TrustedThumbprints.Count<=0))
             {
                 return false;
             }
 
-            foreach (var trustedTP in m_TrusteThumbprints)
+            foreach (var trustedTP in m_TrustedThumbprints)
             {
                 m_Trace.Trace(1, "ClientCertificateValidator.CheckThumbprint TrustedTP: " + trustedTP + "  is equal with Thumbprint: " + thumbprint);
                 // Exact ordinal-like comparison: case or spaces differing from the Thumbprint
