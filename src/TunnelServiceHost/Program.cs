@@ -47,8 +47,7 @@ namespace S7O.TunnelServiceHost
 
                     case "uninstall":
                         trace.Trace(2, "S7TunnelService host started with uninstall");
-                        var serviceController2 = new ServiceController();
-                        returnvalue = serviceController2.UnInstallService(SERVICE_NAME, args.Length > 1 && args[1].ToLower() == "force");
+                        returnvalue = new ServiceController().UnInstallService(SERVICE_NAME, args.Length > 1 && args[1].ToLower() == "force");
                         break;
 
                     case "resetonuninstall":
@@ -60,14 +59,12 @@ namespace S7O.TunnelServiceHost
 
                     case "start":
                         trace.Trace(2, "S7TunnelService host started with start");
-                        var serviceController3 = new ServiceController();
-                        returnvalue = serviceController3.StartServiceManually(SERVICE_NAME);
+                        returnvalue = new ServiceController().StartServiceManually(SERVICE_NAME);
                         break;
 
                     case "stop":
                         trace.Trace(2, "S7TunnelService host started with stop");
-                        var serviceController4 = new ServiceController();
-                        returnvalue = serviceController4.StopService(SERVICE_NAME);
+                        returnvalue = new ServiceController().StopService(SERVICE_NAME);
                         break;
 
                     case "getstate":
@@ -87,10 +84,9 @@ namespace S7O.TunnelServiceHost
             else
             {
                 trace.Trace(2, "S7TunnelService host service will be started");
-                var serviceController3 = new ServiceController();
                 // With no arguments the process starts as the service under the same name used at
                 // install time.
-                returnvalue = serviceController3.StartService(SERVICE_NAME);
+                returnvalue = new ServiceController().StartService(SERVICE_NAME);
             }
 
             trace.Trace(1, "<< S7TunnelService host main to end. return = " + returnvalue);

@@ -471,8 +471,7 @@ namespace S7O.TunnelServiceHost
                 // host runs for a mode the registry does not hold.
                 if (!WriteNewModeToRegistry(newMode))
                 {
-                    var tunnelController = m_TunnelController;
-                    if (tunnelController != null) tunnelController.Close();
+                    m_TunnelController?.Close();
                     m_TunnelController = null;
                     m_Trace.Trace(1, "S7DosTunnelManager.SetTunnelMode tunnel mode change not possible");
                     return 266;
@@ -503,8 +502,7 @@ namespace S7O.TunnelServiceHost
                     {
                         try
                         {
-                            var tunnelController = m_TunnelController;
-                            if (tunnelController != null) tunnelController.Close();
+                            m_TunnelController?.Close();
                         }
                         catch (Exception exception)
                         {

@@ -57,8 +57,7 @@ namespace S7O.TunnelServiceHost
             foreach (OperationDescription operation in contract.Operations)
             {
                 DataContractSerializerOperationBehavior dataContractBehavior =
-                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                        as DataContractSerializerOperationBehavior;
+                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 if (dataContractBehavior == null) // does not exist already (under Mono)
                 {
                     dataContractBehavior = new TunnelServicesSerializerOperationBehavior(operation);

@@ -398,7 +398,7 @@ namespace S7O.TunnelServiceHost
                 var contract = endpoint.Contract;
                 foreach (var operationDescription in contract.Operations)
                 {
-                    var dataContractBehavior = operationDescription.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>() as System.ServiceModel.Description.DataContractSerializerOperationBehavior;
+                    var dataContractBehavior = operationDescription.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>();
                     if (dataContractBehavior == null)
                     {
                         dataContractBehavior = new TunnelServicesSerializerOperationBehavior(operationDescription);
