@@ -34,7 +34,7 @@ namespace S7O.TunnelBasics.Certificates
                     RevocationFlag = X509RevocationFlag.EndCertificateOnly,
                     VerificationFlags = X509VerificationFlags.NoFlag,
                     VerificationTime = System.DateTime.Now,          
-                    UrlRetrievalTimeout = new System.TimeSpan(0, 0, 0) 
+                    UrlRetrievalTimeout = System.TimeSpan.Zero 
                 }
             };
 
